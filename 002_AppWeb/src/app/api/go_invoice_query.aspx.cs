@@ -42,7 +42,7 @@ public partial class go_invoice_query : System.Web.UI.Page
         string platformaddr = soft.addr("invoicequeryaddr");   
         long ts = timehelp.ConvertDateTimeToInt(DateTime.Now);
         JsonData jd = soft.getSoftInfo();
-        platformaddr = platformaddr + "?id=" + jd["id"] + "&ts=" + ts + "&s=" + tools.MD5(jd["id"] + ts + signkey);
+        platformaddr = platformaddr + "?id=" + jd["id"] + "&ts=" + ts + "&s=" + tools.MD5(jd["id"] + "" + ts + signkey);
         
         string respstr = "";
         try

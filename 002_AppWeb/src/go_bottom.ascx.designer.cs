@@ -1,0 +1,4 @@
+public partial class go_bottom
+{
+    protected global::System.Web.UI.HtmlControls.HtmlGenericControl aboutinfo;
+}

@@ -1,0 +1,4 @@
+public partial class go_system_index
+{
+    protected global::System.Web.UI.HtmlControls.HtmlGenericControl sysinfo;
+}

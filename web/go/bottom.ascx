@@ -1,0 +1,2 @@
+<%@ Control Language="C#" AutoEventWireup="true" Inherits="go_bottom" %>
+<div class="footer" id="aboutinfo" runat="server"></div>
