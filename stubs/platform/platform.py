@@ -49,7 +49,7 @@ def update_package():
 class Handler(BaseHTTPRequestHandler):
     def answer(self, body, ctype="application/json; charset=utf-8"):
         if not isinstance(body, bytes):
-            body = json.dumps(body, ensure_ascii=False).encode("utf-8")
+            body = json.dumps(body, ensure_ascii=False, separators=(",", ":")).encode("utf-8")
         self.send_response(200)
         self.send_header("Content-Type", ctype)
         self.send_header("Content-Length", str(len(body)))
