@@ -66,7 +66,7 @@ public partial class go_saveST : System.Web.UI.Page
         }
         else
         {
-            SqlHelper.ExecuteSql("UPDATE salarytable SET tablehead=@th,createdate=@createdate,mobcolumnindex=@mobcolumnindex,datastartrow=@datastartrow,rownum=@rownum,cols=@cols,year=@year,month=@month,totalcolumn=@totalcolumn WHERE tableid=" + modifyTid.ToString(), Par);
+            SqlHelper.ExecuteSql("UPDATE salarytable SET tablehead=@th,createdate=@createdate,mobcolumnindex=@mobcolumnindex,datastartrow=@datastartrow,colnum=@cols,year=@year,month=@month,totalcolumn=@totalcolumn WHERE id=" + modifyTid.ToString(), Par);
             returnTid = modifyTid.ToString();
         }
 
