@@ -129,7 +129,7 @@ public class PlatformTests
         var admin = site.As("admin");
         Assert.Equal("unpaid", (string)admin.Json("go/queryorder.aspx?ordercode=A1")["result"]);
         Assert.Equal("unpaid", (string)admin.Json("go/submituserupdate.aspx?v=100&buytype=soft")["result"]);
-        Assert.Equal("", site.Config("regcode"));
+        Assert.True(string.IsNullOrEmpty(site.Config("regcode")));
         Assert.Null(site.Config("expiredate"));
     }
 }

@@ -41,8 +41,11 @@ public class Site : IDisposable
             Setting(x, "platform").SetAttributeValue("value", "http://127.0.0.1:" + PlatformPort + "/");
             Setting(x, "emailpost").SetAttributeValue("value", "gzcc@localhost||127.0.0.1:" + SmtpPort);
             if (installed) Setting(x, "setup").SetAttributeValue("value", "1");
-            x.Descendants("connectionStrings").Elements("add").Single().SetAttributeValue("connectionString", ConnectionString("gzcc"));
         });
+        string connections = Path.Combine(Web, "connectionStrings.config");
+        XDocument cs = XDocument.Load(connections);
+        cs.Root.Element("add").SetAttributeValue("connectionString", ConnectionString("gzcc"));
+        cs.Save(connections);
         var psi = new ProcessStartInfo("setsid", "bash " + Path.Combine(Repo, "scripts", "start.sh")) { UseShellExecute = false, RedirectStandardOutput = true };
         psi.EnvironmentVariables["WEB"] = Web;
         psi.EnvironmentVariables["DATA"] = Data;
