@@ -12,6 +12,7 @@ FCGI_PORT=${FCGI_PORT:-9000}
 SQL_PORT=${SQL_PORT:-1433}
 PLATFORM_PORT=${PLATFORM_PORT:-8090}
 SMTP_PORT=${SMTP_PORT:-25}
+[ -f "$root/web/bin/gzcc.dll" ] && [ -f "$root/stubs/SqlServer/bin/SqlServer.dll" ] || "$root/scripts/build.sh"
 mkdir -p "$RUN" "$DATA/sql" "$DATA/platform" "$WEB/temp" "$WEB/dbbak" "$WEB/go/temp" "$WEB/go/dbbak"
 trap 'kill $(jobs -p) 2>/dev/null; wait' EXIT
 trap 'exit 0' INT TERM

@@ -74,5 +74,7 @@ public class NewSiteTests
     public void SendSmsSubmitEchoesThePostedKeys()
     {
         Assert.Equal("mob;sendtype;", client.Post("go/sendsms_submit.aspx", "mob", "13800000000", "sendtype", "x"));
+        Assert.Equal("", client.Get("go/querysms.aspx"));
+        Assert.Equal("", client.Get("go/submitsoftupdate.aspx"));
     }
 }
