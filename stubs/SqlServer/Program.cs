@@ -51,7 +51,6 @@ class Session
     SqliteTransaction tx;
     byte packetId;
     readonly MemoryStream reply = new MemoryStream();
-    List<(string name, bool isInt)> bulkColumns;
     string bulkTable;
 
     public Session(TcpClient client, string dir)
@@ -529,16 +528,14 @@ class Session
         int pos = 0;
         if (m[pos++] != 0x81) throw new InvalidDataException("bulk load without COLMETADATA");
         int count = BitConverter.ToUInt16(m, pos); pos += 2;
-        List<(string name, byte type, int max)> cols = new List<(string, byte, int)>();
+        List<(string name, byte type)> cols = new List<(string, byte)>();
         for (int i = 0; i < count; i++)
         {
             pos += 4 + 2;
             byte type = m[pos++];
-            int max;
-            if (type == 0xE7 || type == 0xA7 || type == 0xAD || type == 0xA5) { max = BitConverter.ToUInt16(m, pos); pos += 2; if (type == 0xE7 || type == 0xA7) pos += 5; }
-            else { max = m[pos++]; }
+            if (type == 0xE7) pos += 2 + 5; else pos++;      // NVARCHAR(4000) or INT, as BulkMetadata gave them
             int n = m[pos++];
-            cols.Add((Encoding.Unicode.GetString(m, pos, n * 2), type, max)); pos += n * 2;
+            cols.Add((Encoding.Unicode.GetString(m, pos, n * 2), type)); pos += n * 2;
         }
         string insert = "INSERT INTO \"" + bulkTable + "\" (" + string.Join(",", cols.Select(c => "\"" + c.name + "\""))
             + ") VALUES (" + string.Join(",", cols.Select((c, i) => "@p" + i)) + ")";
@@ -553,15 +550,7 @@ class Session
                     for (int i = 0; i < cols.Count; i++)
                     {
                         object v;
-                        if (cols[i].type == 0xE7 && cols[i].max == 0xFFFF)
-                        {
-                            ulong total = BitConverter.ToUInt64(m, pos); pos += 8;
-                            MemoryStream ms = new MemoryStream();
-                            if (total != ulong.MaxValue)
-                                while (true) { int chunk = BitConverter.ToInt32(m, pos); pos += 4; if (chunk == 0) break; ms.Write(m, pos, chunk); pos += chunk; }
-                            v = total == ulong.MaxValue ? null : Encoding.Unicode.GetString(ms.ToArray());
-                        }
-                        else if (cols[i].type == 0xE7)
+                        if (cols[i].type == 0xE7)
                         {
                             int len = BitConverter.ToUInt16(m, pos); pos += 2;
                             v = len == 0xFFFF ? null : Encoding.Unicode.GetString(m, pos, len);
@@ -570,7 +559,7 @@ class Session
                         else
                         {
                             int len = m[pos++];
-                            v = len == 0 ? null : len == 4 ? BitConverter.ToInt32(m, pos) : len == 8 ? BitConverter.ToInt64(m, pos) : len == 2 ? BitConverter.ToInt16(m, pos) : (object)m[pos];
+                            v = len == 0 ? null : (object)BitConverter.ToInt32(m, pos);
                             pos += len;
                         }
                         cmd.Parameters.AddWithValue("@p" + i, v ?? DBNull.Value);
