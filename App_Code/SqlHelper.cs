@@ -9,7 +9,7 @@ using System.Data.SqlClient;
 /// </summary>
 public class SqlHelper
 {
-    public static string connectionString
+    private static string connectionString
     {
         get { return ConfigurationManager.ConnectionStrings["Connection"].ConnectionString; }
     }

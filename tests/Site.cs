@@ -201,7 +201,10 @@ public class InstalledSite : Site { public InstalledSite() : base(true) { } }
 [CollectionDefinition("new")] public class NewCollection : ICollectionFixture<NewSite> { }
 [CollectionDefinition("installed")] public class InstalledCollection : ICollectionFixture<InstalledSite> { }
 
-/// <summary>A browser: its own cookies, no redirects followed.</summary>
+/// <summary>
+/// A browser: its own cookies, no redirects followed. A request that meets the site's restart after a web.config
+/// change can go unanswered under Mono's fastcgi server, so a request gives up after 30 s and WaitFor tries again.
+/// </summary>
 public class Client
 {
     readonly Site site;
@@ -211,7 +214,7 @@ public class Client
     public Client(Site site)
     {
         this.site = site;
-        http = new HttpClient(new HttpClientHandler { CookieContainer = Cookies, AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(3) };
+        http = new HttpClient(new HttpClientHandler { CookieContainer = Cookies, AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(30) };
     }
 
     public HttpResponseMessage Send(string path, HttpContent form = null) =>
