@@ -72,7 +72,7 @@ class Session
                 if ((status & 0x08) != 0) ResetSession();
                 switch (type)
                 {
-                    case 0x12: Reply(new byte[] { 0x01, 0x00, 0x06, 0x00, 0x01, 0xFF, 0x02 }); break;
+                    case 0x12: Bytes(new byte[] { 0x01, 0x00, 0x06, 0x00, 0x01, 0xFF, 0x02 }); Flush(); break;
                     case 0x10: if (!Login(msg)) return; break;
                     case 0x01: Batch(Encoding.Unicode.GetString(msg, HeadersLength(msg), msg.Length - HeadersLength(msg))); break;
                     case 0x03: Rpc(msg); break;
@@ -124,12 +124,6 @@ class Session
             read += r;
         }
         return buf;
-    }
-
-    void Reply(byte[] payload)
-    {
-        reply.Write(payload, 0, payload.Length);
-        Flush();
     }
 
     void Flush()
@@ -272,9 +266,15 @@ class Session
     {
         tx?.Dispose(); tx = null;
         conn?.Dispose();
-        conn = new SqliteConnection("Data Source=" + PathOf(db) + ";Pooling=False");
-        conn.Open();
+        conn = Connect(db);
         currentDb = db;
+    }
+
+    SqliteConnection Connect(string db)
+    {
+        SqliteConnection c = new SqliteConnection("Data Source=" + PathOf(db) + ";Pooling=False");
+        c.Open();
+        return c;
     }
 
     void ResetSession()
@@ -429,7 +429,7 @@ class Session
         {
             string db = m.Groups[1].Value;
             if (DatabaseExists(db)) throw new SqlError(1801, "Database '" + db + "' already exists.");
-            using (SqliteConnection c = new SqliteConnection("Data Source=" + PathOf(db) + ";Pooling=False")) { c.Open(); new SqliteCommand("PRAGMA user_version=1", c).ExecuteNonQuery(); }
+            using (SqliteConnection c = Connect(db)) { new SqliteCommand("PRAGMA user_version=1", c).ExecuteNonQuery(); }
             Done(more, 0, 0);
             return;
         }
@@ -437,9 +437,8 @@ class Session
         {
             string db = m.Groups[1].Value;
             if (!DatabaseExists(db)) throw new SqlError(911, "Database '" + db + "' does not exist.");
-            using (SqliteConnection c = new SqliteConnection("Data Source=" + PathOf(db) + ";Pooling=False"))
+            using (SqliteConnection c = Connect(db))
             {
-                c.Open();
                 SqliteCommand cmd = new SqliteCommand("VACUUM INTO @path", c);
                 cmd.Parameters.AddWithValue("@path", m.Groups[2].Value);
                 cmd.ExecuteNonQuery();
