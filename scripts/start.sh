@@ -13,7 +13,13 @@ SQL_PORT=${SQL_PORT:-1433}
 PLATFORM_PORT=${PLATFORM_PORT:-8090}
 SMTP_PORT=${SMTP_PORT:-25}
 [ -f "$root/web/bin/gzcc.dll" ] && [ -f "$root/stubs/SqlServer/bin/SqlServer.dll" ] || "$root/scripts/build.sh"
-mkdir -p "$RUN" "$DATA/sql" "$DATA/platform" "$WEB/temp" "$WEB/dbbak" "$WEB/go/temp" "$WEB/go/dbbak"
+mkdir -p "$RUN" "$DATA/sql" "$DATA/platform" "$WEB/temp" "$WEB/go/temp" "$WEB/go/dbbak"
+# filebak writes to dbbak under the site root (Server.MapPath("") is the root under Mono, go/ on IIS),
+# databak and clearbak use go/dbbak: the root's dbbak is made a link to go/dbbak, taking over what an earlier start left in it
+if [ ! -L "$WEB/dbbak" ]; then
+  if [ -d "$WEB/dbbak" ]; then find "$WEB/dbbak" -maxdepth 1 -type f -exec mv -f {} "$WEB/go/dbbak/" \; ; rm -rf "$WEB/dbbak"; fi
+  ln -s go/dbbak "$WEB/dbbak"
+fi
 trap 'kill $(jobs -p) 2>/dev/null; wait' EXIT
 trap 'exit 0' INT TERM
 

@@ -66,6 +66,8 @@ public class MailAndBackupTests
     [Fact]
     public void DatabaseAndSiteBackupsAreZippedAndCleared()
     {
+        JObject files = admin.Json("go/filebak.aspx");
+        Assert.Equal("ok", (string)files["result"]);
         JObject db = admin.Json("go/databak.aspx");
         Assert.Equal("ok", (string)db["result"]);
         string dbbak = Path.Combine(site.Web, "go", "dbbak");
@@ -74,12 +76,13 @@ public class MailAndBackupTests
         Assert.Equal("SQLite format 3", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(bak), 0, 15));
         using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(Path.Combine(dbbak, (string)db["file"])))
             Assert.Equal(new FileInfo(bak).Length, zip.GetEntry(bak.TrimStart('/')).Size);
-        JObject files = admin.Json("go/filebak.aspx");
-        Assert.Equal("ok", (string)files["result"]);
-        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(Path.Combine(site.Web, "dbbak", (string)files["file"])))
+        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(Path.Combine(dbbak, (string)files["file"])))
+        {
             Assert.NotNull(zip.GetEntry(Path.Combine(site.Web, "web.config").TrimStart('/')));
-        int count = Directory.GetFiles(dbbak).Length;
-        Assert.Equal(count, (int)admin.Json("go/clearbak.aspx")["num"]);
+            Assert.DoesNotContain(zip.Cast<ICSharpCode.SharpZipLib.Zip.ZipEntry>(), e => e.IsFile && e.Name.Contains("/dbbak/"));
+        }
+        Assert.Equal(3, (int)admin.Json("go/clearbak.aspx")["num"]);
+        Assert.Empty(Directory.GetFiles(Path.Combine(site.Web, "dbbak")));
         Assert.Empty(Directory.GetFiles(dbbak));
     }
 }

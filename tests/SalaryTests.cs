@@ -92,6 +92,11 @@ public class SalaryTests
         var r = Upload("salary.txt", new byte[] { 1, 2, 3 });
         Assert.Equal(HttpStatusCode.Found, r.StatusCode);
         Assert.Contains("upload.aspx?m=typeerr", r.Headers.Location.ToString());
+        string page = manager.Get("go/" + r.Headers.Location.ToString().Split('/').Last());
+        Assert.Contains("只能上传 .xls 或 .xlsx", page);
+        Assert.Contains("<form action=\"doupload.aspx\" method=\"post\" enctype=\"multipart/form-data\">", page);
+        Assert.Contains("<input type=\"file\" name=\"file\"", page);
+        Assert.DoesNotContain("只能上传", manager.Get("go/upload.aspx"));
         Upload("one.xlsx", Sheet(true, 1));
         Assert.Equal("rows", (string)manager.Json("go/anaexcel.aspx")["m"]);
         Upload("s.xlsx", Sheet(true, 3));
