@@ -26,7 +26,7 @@ trap 'exit 0' INT TERM
 dotnet "$root/stubs/SqlServer/bin/SqlServer.dll" "$SQL_PORT" "$DATA/sql" > "$RUN/sql.log" 2>&1 &
 python3 "$root/stubs/platform/platform.py" "$PLATFORM_PORT" "$DATA/platform" > "$RUN/platform.log" 2>&1 &
 /usr/bin/python3 -u -m aiosmtpd -n -l "127.0.0.1:$SMTP_PORT" > "$RUN/mail.log" 2>&1 &
-MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:127.0.0.1:"$FCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
+MONO_IOMAP=all MONO_MANAGED_WATCHER=1 fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:127.0.0.1:"$FCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
 cat > "$RUN/nginx.conf" <<CONF
 user root;
 worker_processes 1;

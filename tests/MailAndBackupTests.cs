@@ -32,16 +32,11 @@ public class MailAndBackupTests
     [Fact]
     public void TestMailFailsWhenNoMailServerListens()
     {
-        string saved = site.Config("emailpost");
-        site.SetConfig("emailpost", "hr@gzcc.test||127.0.0.1:" + (site.SmtpPort == 1 ? 2 : 1));
-        try
-        {
-            Site.WaitFor(() => (string)admin.PostJson("admin/emailpost_test.aspx", "email", "none@gzcc.test")["result"] == "err");
-        }
-        finally
-        {
-            site.SetConfig("emailpost", saved);
-        }
+        string[] saved = site.Config("emailpost").Split('|');
+        string nowhere = "127.0.0.1:" + (site.SmtpPort == 1 ? 2 : 1);
+        Assert.Equal("ok", (string)admin.PostJson("go/admin_emailpost_save.aspx", "email", saved[0], "pwd", saved[1], "smtp", nowhere)["result"]);
+        Site.WaitFor(() => (string)admin.PostJson("admin/emailpost_test.aspx", "email", "none@gzcc.test")["result"] == "err");
+        Assert.Equal("ok", (string)admin.PostJson("go/admin_emailpost_save.aspx", "email", saved[0], "pwd", saved[1], "smtp", saved[2])["result"]);
         Site.WaitFor(() => (string)admin.PostJson("admin/emailpost_test.aspx", "email", "back@gzcc.test")["result"] == "ok");
     }
 
