@@ -29,9 +29,11 @@ public class MyEmail
             mail.SubjectEncoding = Encoding.UTF8;
             if (!string.IsNullOrEmpty(attachment)) mail.Attachments.Add(new Attachment(attachment));
             string[] hostport = smtp.Split(':');
-            SmtpClient client = new SmtpClient(hostport[0], hostport.Length > 1 ? Convert.ToInt32(hostport[1]) : 25);
-            client.Credentials = new NetworkCredential(email, pwd);
-            client.Send(mail);
+            using (SmtpClient client = new SmtpClient(hostport[0], hostport.Length > 1 ? Convert.ToInt32(hostport[1]) : 25))
+            {
+                client.Credentials = new NetworkCredential(email, pwd);
+                client.Send(mail);
+            }
         }
     }
 }

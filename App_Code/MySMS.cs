@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Web;
 
 /// <summary>
 /// 通过平台发送短信(sendsmsaddr)
@@ -13,7 +14,7 @@ public class MySMS
     {
         LitJson.JsonData sid = soft.getSoftInfo();
         string ts = timehelp.ConvertDateTimeToInt(DateTime.Now).ToString();
-        string content = "s=" + tools.MD5(sid["id"].ToString() + ts + tools.getWebConfigKeyContent("signkey")) + "&sendtype=" + sendtype + "&sendall=&ts=" + ts + "&mob=" + mob + "&id=" + sid["id"].ToString() + "&sendcontent=" + sendcontent;
+        string content = "s=" + tools.MD5(sid["id"].ToString() + ts + tools.getWebConfigKeyContent("signkey")) + "&sendtype=" + HttpUtility.UrlEncode(sendtype) + "&sendall=&ts=" + ts + "&mob=" + HttpUtility.UrlEncode(mob) + "&id=" + sid["id"].ToString() + "&sendcontent=" + HttpUtility.UrlEncode(sendcontent);
         using (WebClient wc = new WebClient())
         {
             wc.Encoding = Encoding.UTF8;

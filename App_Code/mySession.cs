@@ -33,13 +33,17 @@ public class mySession
     }
 
     /// <summary>
-    /// 检查验证码：签名相符、会话未用过、在时限内(unit: S秒 M分 H时)，返回ok或错误词
+    /// 检查验证码：签名相符、会话未用过、在时限内(unit: S秒 M分 H时)，返回ok或错误词；验证码错误也用掉会话
     /// </summary>
     public string checkSession(string sid, string s, string ts, int t, string data, int timeout, string unit)
     {
         long created;
         if (string.IsNullOrEmpty(sid) || string.IsNullOrEmpty(s) || !long.TryParse(ts, out created)) return "sessionerr";
-        if (sign(sid, ts, t, data) != s) return "checkcodeerr";
+        if (sign(sid, ts, t, data) != s)
+        {
+            HttpRuntime.Cache.Remove("mySession_" + sid);
+            return "checkcodeerr";
+        }
         if (HttpRuntime.Cache.Remove("mySession_" + sid) == null) return "sessionused";
         long seconds = unit == "S" ? timeout : unit == "H" ? timeout * 3600 : timeout * 60;
         if (timehelp.ConvertDateTimeToInt(DateTime.Now) - created > seconds) return "timeout";

@@ -9,7 +9,7 @@ using LitJson;
 /// </summary>
 public class userclass
 {
-    /// <summary>登录状态 {login:yes|no, un, accounttype}</summary>
+    /// <summary>登录状态 {login:yes|no, un, accounttype}；已停用的用户为no</summary>
     public static JsonData checkUserLogin_json()
     {
         JsonData jd = new JsonData();
@@ -28,7 +28,7 @@ public class userclass
             return jd;
         }
         if (arr.Length < 3) return jd;
-        DataRow dr = SqlHelper.QueryRow("SELECT TOP 1 accounttype FROM ut WHERE openid=@openid", new SqlParameter("@openid", arr[1]));
+        DataRow dr = SqlHelper.QueryRow("SELECT TOP 1 accounttype FROM ut WHERE openid=@openid AND status=1", new SqlParameter("@openid", arr[1]));
         if (dr != null)
         {
             jd["login"] = "yes";

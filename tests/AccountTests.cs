@@ -46,6 +46,10 @@ public class AccountTests
         string[] form = { "un", "employee", "pwd", Site.Pwd, "cc", code.ToLower(), "sid", (string)j["sid"], "ts", (string)j["ts"], "s", (string)j["s"] };
         Assert.Equal("ok", (string)c.PostJson("go/submitlogin.aspx", form)["result"]);
         Assert.Equal("sessionused", (string)c.PostJson("go/submitlogin.aspx", form)["result"]);
+        (j, code) = c.Captcha();
+        form[5] = code; form[7] = (string)j["sid"]; form[9] = (string)j["ts"]; form[11] = (string)j["s"];
+        Assert.Equal("checkcodeerr", (string)c.PostJson("go/submitlogin.aspx", form.Take(5).Concat(new[] { code == "2222" ? "3333" : "2222" }).Concat(form.Skip(6)).ToArray())["result"]);
+        Assert.Equal("sessionused", (string)c.PostJson("go/submitlogin.aspx", form)["result"]);
     }
 
     [Fact]
@@ -58,10 +62,20 @@ public class AccountTests
             var (j, code) = c.Captcha();
             return c.PostJson("go/userreg_submit.aspx", "t", "2", "sid", (string)j["sid"], "ts", (string)j["ts"], "s", (string)j["s"], "cc", code, "un", un, "pwd", "newpass", "resetpwd", reset);
         }
+        JObject Reset(string mob, string un)
+        {
+            var (j, code) = c.Captcha();
+            JObject r = c.PostJson("go/sendsms.aspx", "sendtype", "soft_cc", "t", "2", "sid", (string)j["sid"], "ts", (string)j["ts"], "s", (string)j["s"], "cc", code, "mob", mob);
+            string smscode = (string)site.Sms().Last(m => (string)m["mob"] == mob)["sendcontent"];
+            return c.PostJson("go/userreg_submit.aspx", "t", (string)r["t"], "sid", (string)r["sid"], "ts", (string)r["ts"], "s", (string)r["s"], "cc", smscode, "un", un, "pwd", "newpass", "resetpwd", "yes");
+        }
         Assert.Equal("usernumover", (string)Reg("13900000010", "")["result"]);
         Assert.Equal("repeat", (string)Reg("13900000009", "")["result"]);
-        Assert.Equal("modifyok", (string)Reg("13900000009", "yes")["result"]);
-        Assert.Equal("notfound", (string)Reg("13900000010", "yes")["result"]);
+        Assert.Equal("checkcodeerr", (string)Reg("13900000009", "yes")["result"]);
+        Assert.Equal("checkcodeerr", (string)Reset("13900000010", "13900000009")["result"]);
+        Assert.Equal("ok", (string)c.Login("13900000009", Site.Pwd)["result"]);
+        Assert.Equal("modifyok", (string)Reset("13900000009", "13900000009")["result"]);
+        Assert.Equal("notfound", (string)Reset("13900000010", "13900000010")["result"]);
         Assert.Equal("ok", (string)c.Login("13900000009", "newpass")["result"]);
         Assert.Null(site.Scalar("SELECT uid FROM ut WHERE openid='13900000010'"));
     }
@@ -89,12 +103,12 @@ public class AccountTests
         site.AddUser("nick", 1);
         var c = new Client(site);
         c.Login("nick", Site.Pwd);
-        Assert.Equal("ok", c.Post("go/myaccount_saveset.aspx", "action", "nickname", "nickname", "小王"));
-        Assert.Equal("ok", c.Post("go/myaccount_saveset.aspx", "action", "ico", "ico", "5.png"));
+        Assert.Equal("ok", c.Post("go/myaccount_saveset.aspx", "action", "nickname", "nickname", "小王&lt;i&gt;"));
+        Assert.Equal("ok", c.Post("go/myaccount_saveset.aspx", "action", "ico", "ico", "5.png'"));
         Assert.Equal("nullvalue", c.Post("go/myaccount_saveset.aspx", "action", "nickname", "nickname", ""));
         string page = c.Get("go/help.aspx");
-        Assert.Contains("<span id='mynickname'>小王[nick]</span>", page);
-        Assert.Contains("img/ico/5.png", page);
+        Assert.Contains("<span id='mynickname'>小王&lt;i&gt;[nick]</span>", page);
+        Assert.Contains("img/ico/5.png&#39;);", page);
         Assert.Equal("notlogin", new Client(site).Post("go/myaccount_saveset.aspx", "action", "ico", "ico", "1.png"));
     }
 

@@ -22,6 +22,18 @@ public class PlatformSetupTests
         Assert.Equal("1.0.1", (string)j["newversion"]["version"]);
         Assert.Equal(1, (int)j["hasnew"]);
         Assert.Equal(site.Url("go/default.aspx"), (string)j["url"]);
+        string platform = site.Config("platform");
+        site.SetConfig("platform", "http://127.0.0.1:1/");
+        try
+        {
+            Site.WaitFor(() => (string)new Client(site).Json("go/setup/systemcheck.aspx")["accupdateserver"] == "bad");
+            Assert.Equal(0, (int)new Client(site).Json("go/setup/systemcheck.aspx")["hasnew"]);
+        }
+        finally
+        {
+            site.SetConfig("platform", platform);
+        }
+        Site.WaitFor(() => (string)new Client(site).Json("go/setup/systemcheck.aspx")["accupdateserver"] == "ok");
     }
 
     [Fact]
@@ -68,8 +80,11 @@ public class PlatformTests
     public void ResetPasswordAndIssueSalarySmsAreSent()
     {
         var c = new Client(site);
-        Assert.Equal("ok", (string)c.PostJson("go/sendsms.aspx", "sendtype", "soft_resetpwd", "mob", "13500000002", "pwd", "np")["result"]);
-        Assert.Equal("np", (string)site.Sms().Single(m => (string)m["mob"] == "13500000002")["sendcontent"]);
+        Assert.Equal("notlogin", (string)c.PostJson("go/sendsms.aspx", "sendtype", "soft_resetpwd", "mob", "13500000002", "pwd", "np")["result"]);
+        Assert.Equal("notauth", (string)site.As("manager").PostJson("go/sendsms.aspx", "sendtype", "soft_resetpwd", "mob", "13500000002", "pwd", "np")["result"]);
+        Assert.DoesNotContain(site.Sms(), m => (string)m["mob"] == "13500000002");
+        Assert.Equal("ok", (string)site.As("admin").PostJson("go/sendsms.aspx", "sendtype", "soft_resetpwd", "mob", "13500000002", "pwd", "n+p&q=1%")["result"]);
+        Assert.Equal("n+p&q=1%", (string)site.Sms().Single(m => (string)m["mob"] == "13500000002")["sendcontent"]);
         Assert.Equal("notlogin", (string)c.PostJson("go/sendsms.aspx", "sendtype", "soft_issuesalary", "mob", "13500000003", "tableid", "1")["result"]);
         site.Exec("INSERT INTO SalaryTable(uid,tablehead,createdate,year,month,status) VALUES('manager','手机号\n工资','" + DateTime.Now + "',2026,11,1)");
         string tableid = site.Scalar("SELECT MAX(id) FROM SalaryTable").ToString();
@@ -88,6 +103,7 @@ public class PlatformTests
         Assert.Contains("授权用户数/已使用数：<span style='color:#3a3'></span>个/<span style='color:#f60'>" + site.Scalar("SELECT COUNT(1) FROM ut") + "</span>", page);
         Assert.Contains("submitsoftregbt", page);
         Assert.Contains("var softconfig={\"name\":\"工资查查\"", page);
+        Assert.Contains("value='" + site.Url("go/default.aspx") + "'", site.As("admin").Get("go/system_index.aspx?from=a/b"));
         Assert.Equal("{\"result\":\"notauth\"}", site.As("manager").Get("go/system_index.aspx"));
     }
 
@@ -98,6 +114,8 @@ public class PlatformTests
         JObject check = admin.Json("go/checkupdate.aspx");
         Assert.Equal(1, (int)check["hasnew"]);
         string down = (string)check["newversion"]["downaddr"];
+        Assert.Equal("err", (string)admin.Json("go/update_down.aspx?downaddr=" + Uri.EscapeDataString(site.Url("go/help.aspx")))["result"]);
+        Assert.False(File.Exists(Path.Combine(site.Web, "go", "temp", "gzccupdate.zip")));
         Assert.Equal("ok", (string)admin.Json("go/update_down.aspx?downaddr=" + Uri.EscapeDataString(down))["result"]);
         Assert.True(File.Exists(Path.Combine(site.Web, "go", "temp", "gzccupdate.zip")));
         Assert.Equal("ok", (string)admin.Json("go/update_doupdate.aspx")["result"]);
@@ -105,7 +123,9 @@ public class PlatformTests
         Assert.Equal(0, Convert.ToInt32(site.Scalar("SELECT COUNT(1) FROM art")));
         Assert.Equal("101", site.Config("sn"));
         Assert.Equal("1.0.1", site.Config("version"));
+        Assert.Equal("http://gzcc.example/go/update_notes.txt", site.Config("updatenotes"));
         Site.WaitFor(() => admin.Get("go/help.aspx").Contains("工资查查独立版V1.0.1"));
+        Assert.Equal("currisnew", (string)admin.Json("go/update_doupdate.aspx")["result"]);
         Assert.Equal(0, (int)admin.Json("go/checkupdate.aspx")["hasnew"]);
     }
 
@@ -113,7 +133,7 @@ public class PlatformTests
     public void SmsCountInvoiceAndHomeAddressAreKeptByThePlatform()
     {
         var admin = site.As("admin");
-        new Client(site).Post("go/sendsms.aspx", "sendtype", "soft_resetpwd", "mob", "13500000004", "pwd", "x");
+        admin.Post("go/sendsms.aspx", "sendtype", "soft_resetpwd", "mob", "13500000004", "pwd", "x");
         Assert.Equal(site.Sms().Count, (int)admin.Json("go/querysmsnum.aspx")["usednum"]);
         Assert.Equal("ok", (string)admin.PostJson("go/submitinvoice.aspx", "title", "某公司", "code", "91110000", "addr", "北京", "bank", "工行", "express_linkman", "张三", "express_tel", "13800000000", "express_addr", "北京市")["result"]);
         JObject inv = admin.Json("go/invoice_query.aspx");

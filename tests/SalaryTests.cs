@@ -97,6 +97,9 @@ public class SalaryTests
         Assert.Contains("<form action=\"doupload.aspx\" method=\"post\" enctype=\"multipart/form-data\">", page);
         Assert.Contains("<input type=\"file\" name=\"file\"", page);
         Assert.DoesNotContain("只能上传", manager.Get("go/upload.aspx"));
+        File.Delete(Path.Combine(site.Web, "temp", "manager.xlsx"));
+        Assert.Equal("<script>window.parent.doupload('+over&size=99999+')</script>", Upload("big.xlsx", new byte[100000]).Content.ReadAsStringAsync().Result);
+        Assert.False(File.Exists(Path.Combine(site.Web, "temp", "manager.xlsx")));
         Upload("one.xlsx", Sheet(true, 1));
         Assert.Equal("rows", (string)manager.Json("go/anaexcel.aspx")["m"]);
         Upload("s.xlsx", Sheet(true, 3));
@@ -109,6 +112,8 @@ public class SalaryTests
         string tid = NewTable("13200000001");
         Assert.Equal("手机号\n姓名\n合计", site.Scalar("SELECT tablehead FROM SalaryTable WHERE id=" + tid));
         Assert.Equal(tid, manager.Post("go/saveST.aspx", "month", "11", "year", "2026", "totalcol", "2", "th", "姓名\n实发\n备注", "modifytid", tid));
+        Assert.Equal("手机号\n姓名\n实发\n备注", site.Scalar("SELECT tablehead FROM SalaryTable WHERE id=" + tid));
+        site.As("admin").Post("go/saveST.aspx", "month", "1", "year", "2026", "totalcol", "1", "th", "别人的", "modifytid", tid);
         Assert.Equal("手机号\n姓名\n实发\n备注", site.Scalar("SELECT tablehead FROM SalaryTable WHERE id=" + tid));
         Assert.Equal(3, Convert.ToInt32(site.Scalar("SELECT colnum FROM SalaryTable WHERE id=" + tid)));
         JObject table = manager.Json("go/salarytable_load.aspx")["list"].Cast<JObject>().Single(t => (string)t["id"] == tid);
@@ -151,6 +156,9 @@ public class SalaryTests
         Assert.Equal(1, Convert.ToInt32(site.Scalar("SELECT status FROM SalaryTable WHERE id=" + tid)));
         manager.Get("go/salarytable_setstatus.aspx?tableid=" + tid);
         Assert.Equal(0, Convert.ToInt32(site.Scalar("SELECT status FROM SalaryTable WHERE id=" + tid)));
+        site.As("admin").Get("go/salarytable_del.aspx?tableid=" + tid);
+        Assert.Equal(tid, site.Scalar("SELECT id FROM SalaryTable WHERE id=" + tid).ToString());
+        Assert.Equal(1, Convert.ToInt32(site.Scalar("SELECT COUNT(1) FROM SalaryDetailTable WHERE tableid=" + tid)));
         Assert.Equal("ok", manager.Get("go/salarytable_del.aspx?tableid=" + tid));
         Assert.Null(site.Scalar("SELECT id FROM SalaryTable WHERE id=" + tid));
         Assert.Null(site.Scalar("SELECT id FROM SalaryDetailTable WHERE tableid=" + tid));
@@ -168,14 +176,20 @@ public class SalaryTests
         Assert.Equal(tid, (string)mine["list"].Single()["tableid"]);
         Assert.Equal("8000", (string)mine["list"].Single()["totalsalary"]);
         Assert.Equal("bad", (string)employee.Json("go/salary_loaddetail.aspx?y=2026&m=10")["result"]);
-        Assert.Equal("err", (string)employee.PostJson("go/salary_confirm.aspx", "id", id + "0", "tableid", tid, "audit", "2", "msg", "")["result"]);
-        employee.PostJson("go/salary_confirm.aspx", "id", id, "tableid", tid, "audit", "2", "msg", "少了加班费");
+        Assert.Equal("err", (string)employee.PostJson("go/salary_confirm.aspx", "id", id + "0", "tableid", tid, "audit", "2", "msg", "不是我的")["result"]);
+        Assert.Equal(0, Convert.ToInt32(site.Scalar("SELECT COUNT(1) FROM Msg WHERE targetid=" + id + "0")));
+        employee.PostJson("go/salary_confirm.aspx", "id", id, "tableid", tid, "audit", "2", "msg", "实发 < 应发 & 少了加班费");
         JObject reply = manager.PostJson("go/admin_reconfirm.aspx", "tableid", tid, "id", id, "msg", "已补上");
-        Assert.Equal(new[] { "已补上", "少了加班费" }, reply["list"].Select(m => (string)m["memo"]));
-        Assert.Equal(new[] { "已补上", "少了加班费" }, manager.Json("go/admin_confirmsalary_load.aspx?tableid=" + tid + "&id=" + id)["list"].Select(m => (string)m["memo"]));
-        Assert.Equal(new[] { "已补上", "少了加班费" }, employee.Json("go/salaryconfirm_load.aspx?id=" + id + "&tableid=" + tid)["list"].Select(m => (string)m["memo"]));
+        string[] thread = { "已补上", "实发 &lt; 应发 &amp; 少了加班费" };
+        Assert.Equal(thread, reply["list"].Select(m => (string)m["memo"]));
+        Assert.Equal(thread, manager.Json("go/admin_confirmsalary_load.aspx?tableid=" + tid + "&id=" + id)["list"].Select(m => (string)m["memo"]));
+        Assert.Equal(thread, employee.Json("go/salaryconfirm_load.aspx?id=" + id + "&tableid=" + tid)["list"].Select(m => (string)m["memo"]));
+        Assert.Equal(JTokenType.Null, site.As("employee").Json("go/salaryconfirm_load.aspx?id=" + id + "&tableid=" + tid)["list"].Type);
         Assert.Equal(2, Convert.ToInt32(site.Scalar("SELECT audit FROM SalaryDetailTable WHERE id=" + id)));
         Assert.Equal("notfound", (string)site.As("admin").Json("go/admin_confirmsalary_load.aspx?tableid=" + tid + "&id=" + id)["result"]);
+        Assert.Equal("ok", (string)site.As("admin").Json("go/deluser.aspx?targetuser=13200000006")["result"]);
+        Assert.Equal(thread, manager.Json("go/admin_confirmsalary_load.aspx?tableid=" + tid + "&id=" + id)["list"].Select(m => (string)m["memo"]));
+        Assert.Equal("ok", (string)manager.PostJson("go/admin_reconfirm.aspx", "tableid", tid, "id", id, "msg", "好的")["result"]);
     }
 
     [Fact]

@@ -32,6 +32,9 @@ public class UserAdminTests
         JObject first = admin.Json("go/user_load.aspx?currpage=" + ((count + 1) / 2) + "&ps=2&v=");
         Assert.Equal("admin", (string)first["list"].Last["openid"]);
         Assert.Equal("管理员", (string)first["list"].Last["accounttypename"]);
+        JObject found = admin.Json("go/user_load.aspx?currpage=1&ps=2&v=manager");
+        Assert.Equal(new[] { "manager" }, found["list"].Select(u => (string)u["openid"]));
+        Assert.Equal(1, (int)found["recordnum"]);
     }
 
     [Fact]
@@ -49,7 +52,10 @@ public class UserAdminTests
     public void DeleteToggleStatusAndLevelChangeTheUser()
     {
         site.AddUser("target", 1);
+        var before = new Client(site);
+        before.Login("target", Site.Pwd);
         Assert.Equal("ok", (string)admin.Json("go/setuserstatus.aspx?targetuser=TARGET")["result"]);
+        Assert.Equal("{\"result\":\"notlogin\"}", before.Get("go/issue.aspx"));
         Assert.Equal(0, Convert.ToInt32(site.Scalar("SELECT status FROM ut WHERE openid='target'")));
         Assert.Equal("3", (string)new Client(site).Login("target", Site.Pwd)["result"]);
         Assert.Equal("ok", (string)admin.Json("go/setuserstatus.aspx?targetuser=target")["result"]);
@@ -70,10 +76,10 @@ public class UserAdminTests
         Assert.Equal("ok", (string)admin.PostJson("go/resetuserpwd.aspx", "pwd", "reset1", "targetuser", "13600000001", "initpwd", "1", "sendsms", "0")["result"]);
         Assert.Equal("ok", (string)new Client(site).Login("13600000001", "reset1")["result"]);
         Assert.DoesNotContain(site.Sms(), m => (string)m["mob"] == "13600000001");
-        Assert.Equal("ok", (string)admin.PostJson("go/resetuserpwd.aspx", "pwd", "reset2", "targetuser", "13600000001", "initpwd", "0", "sendsms", "1")["result"]);
+        Assert.Equal("ok", (string)admin.PostJson("go/resetuserpwd.aspx", "pwd", "re+set&2", "targetuser", "13600000001", "initpwd", "0", "sendsms", "1")["result"]);
         JObject sms = site.Sms().Single(m => (string)m["mob"] == "13600000001");
         Assert.Equal("soft_resetpwd", (string)sms["sendtype"]);
-        Assert.Equal("reset2", (string)sms["sendcontent"]);
+        Assert.Equal("re+set&2", (string)sms["sendcontent"]);
         Assert.Equal("notfound", (string)admin.PostJson("go/resetuserpwd.aspx", "pwd", "x", "targetuser", "nobody", "initpwd", "1", "sendsms", "0")["result"]);
     }
 

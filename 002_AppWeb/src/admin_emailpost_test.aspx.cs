@@ -44,7 +44,7 @@ public partial class admin_emailpost_test : System.Web.UI.Page
         string email = Request.Form["email"];
         string pwd = Request.Form["pwd"];
         string smtp = Request.Form["smtp"];
-        MyEmail me = new MyEmail("", "", "");
+        MyEmail me = new MyEmail(email, pwd, smtp);
         string returnstr = "";
         try
         {

@@ -97,11 +97,11 @@ public partial class go_admin_reconfirm : System.Web.UI.Page
         foreach (DataRow dr in dt.Rows)
         {
             jd = new JsonData();
-            jd["send"] = htuserinfo["nickname_" + dr["uid_send"].ToString()].ToString();
-            jd["icon"] = htuserinfo["icon_" + dr["uid_send"].ToString()].ToString();
+            jd["send"] = Convert.ToString(htuserinfo["nickname_" + dr["uid_send"].ToString()]);
+            jd["icon"] = Convert.ToString(htuserinfo["icon_" + dr["uid_send"].ToString()]);
 
             jd["createdate"] = dr["createdate"].ToString();
-            jd["memo"] = dr["memo"].ToString().Replace("\n", "<br />");
+            jd["memo"] = Server.HtmlEncode(dr["memo"].ToString()).Replace("\n", "<br />");
 
 
 

@@ -158,7 +158,7 @@ public partial class go_doissue : System.Web.UI.Page
                 {
                     if (dt.Rows[r][die].ToString().Length > 0)//检查是否为空白，值得迷惑的是，从excel得到的空白不是null，而是Value为空，这点很容易搞错
                     {
-                        if (dt.Rows[r][die].ToString().Length >= 50) dr[die] = (dt.Rows[r][die]).ToString().Substring(0, 25);
+                        if (dt.Rows[r][die].ToString().Length >= 50) dr[die] = (dt.Rows[r][die]).ToString().Substring(0, 50);
                         else dr[die] = (dt.Rows[r][die]).ToString();
                     }
                     else //如果是空白数据

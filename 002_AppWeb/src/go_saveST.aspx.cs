@@ -62,11 +62,11 @@ public partial class go_saveST : System.Web.UI.Page
         if (modifyTid == 0)
         {
             SqlHelper.ExecuteSql("INSERT INTO SalaryTable(uid,tablehead,createdate,mobcolumnindex,datastartrow,rownum,colnum,year,month,totalcolumn) VALUES(@uid,@th,@createdate,@mobcolumnindex,@datastartrow,0,@cols,@year,@month,@totalcolumn)", Par);
-            returnTid = SqlHelper.GetSingle("SELECT TOP 1 id FROM salarytable ORDER BY id DESC").ToString();
+            returnTid = SqlHelper.GetSingle("SELECT TOP 1 id FROM salarytable WHERE uid=@uid ORDER BY id DESC", Par).ToString();
         }
         else
         {
-            SqlHelper.ExecuteSql("UPDATE salarytable SET tablehead=@th,createdate=@createdate,mobcolumnindex=@mobcolumnindex,datastartrow=@datastartrow,colnum=@cols,year=@year,month=@month,totalcolumn=@totalcolumn WHERE id=" + modifyTid.ToString(), Par);
+            SqlHelper.ExecuteSql("UPDATE salarytable SET tablehead=@th,createdate=@createdate,mobcolumnindex=@mobcolumnindex,datastartrow=@datastartrow,colnum=@cols,year=@year,month=@month,totalcolumn=@totalcolumn WHERE id=" + modifyTid.ToString() + " AND uid=@uid", Par);
             returnTid = modifyTid.ToString();
         }
 

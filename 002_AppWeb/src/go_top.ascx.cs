@@ -91,7 +91,7 @@ public partial class go_top : System.Web.UI.UserControl
             {
                 case "1":
                     sb.Append("<li class='dropdown'>");
-                    sb.Append("<a href=\"#\" class=\"dropdown-toggle\" data-toggle=\"dropdown\" role=\"button\" aria-haspopup=\"true\" aria-expanded=\"false\" title='我的帐户'><div style='background-image:url(img/ico/" + userclass.getUserInfo(jd["un"].ToString(), "ico") + ");' class='smallico' id='smallico'></div> <span id='mynickname'>" + (userclass.getUserInfo(jd["un"].ToString(), "nickname") == "" ? jd["un"] : (userclass.getUserInfo(jd["un"].ToString(), "nickname") + "[" + tmpArr[1] + "]")) + "</span> <span class=\"caret\"></span></a>");
+                    sb.Append("<a href=\"#\" class=\"dropdown-toggle\" data-toggle=\"dropdown\" role=\"button\" aria-haspopup=\"true\" aria-expanded=\"false\" title='我的帐户'><div style='background-image:url(img/ico/" + Server.HtmlEncode(userclass.getUserInfo(jd["un"].ToString(), "ico")) + ");' class='smallico' id='smallico'></div> <span id='mynickname'>" + (userclass.getUserInfo(jd["un"].ToString(), "nickname") == "" ? jd["un"] : (Server.HtmlEncode(userclass.getUserInfo(jd["un"].ToString(), "nickname")) + "[" + tmpArr[1] + "]")) + "</span> <span class=\"caret\"></span></a>");
                     sb.Append("<ul class='dropdown-menu'>");
                     sb.Append("<li><a class='fa fa-home' href='default.aspx'> 主页</a></li>");
                     sb.Append("<li><a class='fa fa-key' href='javascript:void(0)' bttype='modifypwdbt'> 修改密码</a></li>");
@@ -105,7 +105,7 @@ public partial class go_top : System.Web.UI.UserControl
                     break;
                 case "2":
                     sb.Append("<li class='dropdown'>");
-                    sb.Append("<a href=\"#\" class=\"dropdown-toggle\" data-toggle=\"dropdown\" role=\"button\" aria-haspopup=\"true\" aria-expanded=\"false\" title='我的帐户'><div style='background-image:url(img/ico/" + userclass.getUserInfo(jd["un"].ToString(), "ico") + ");' class='smallico' id='smallico'></div> <span id='mynickname'>" + (userclass.getUserInfo(jd["un"].ToString(), "nickname") == "" ? jd["un"] : (userclass.getUserInfo(jd["un"].ToString(), "nickname") + "[" + tmpArr[1] + "]")) + "</span> <span class=\"caret\"></span></a>");
+                    sb.Append("<a href=\"#\" class=\"dropdown-toggle\" data-toggle=\"dropdown\" role=\"button\" aria-haspopup=\"true\" aria-expanded=\"false\" title='我的帐户'><div style='background-image:url(img/ico/" + Server.HtmlEncode(userclass.getUserInfo(jd["un"].ToString(), "ico")) + ");' class='smallico' id='smallico'></div> <span id='mynickname'>" + (userclass.getUserInfo(jd["un"].ToString(), "nickname") == "" ? jd["un"] : (Server.HtmlEncode(userclass.getUserInfo(jd["un"].ToString(), "nickname")) + "[" + tmpArr[1] + "]")) + "</span> <span class=\"caret\"></span></a>");
                     sb.Append("<ul class='dropdown-menu'>");
                     sb.Append("<li><a class='fa fa-home' href='default.aspx'> 主页</a></li>");
                     sb.Append("<li><a class='fa fa-key' href='javascript:void(0)' bttype='modifypwdbt'> 修改密码</a></li>");
@@ -120,7 +120,7 @@ public partial class go_top : System.Web.UI.UserControl
                     break;
                 case "3":
                     sb.Append("<li class='dropdown'>");
-                    sb.Append("<a href=\"#\" class=\"dropdown-toggle\" data-toggle=\"dropdown\" role=\"button\" aria-haspopup=\"true\" aria-expanded=\"false\" title='我的帐户'><div style='background-image:url(img/ico/" + userclass.getUserInfo(jd["un"].ToString(), "ico") + ");' class='smallico' id='smallico'></div> <span id='mynickname'>" + (userclass.getUserInfo(jd["un"].ToString(), "nickname") == "" ? jd["un"] : (userclass.getUserInfo(jd["un"].ToString(), "nickname") + "[" + tmpArr[1] + "]")) + "</span> <span class=\"caret\"></span></a>");
+                    sb.Append("<a href=\"#\" class=\"dropdown-toggle\" data-toggle=\"dropdown\" role=\"button\" aria-haspopup=\"true\" aria-expanded=\"false\" title='我的帐户'><div style='background-image:url(img/ico/" + Server.HtmlEncode(userclass.getUserInfo(jd["un"].ToString(), "ico")) + ");' class='smallico' id='smallico'></div> <span id='mynickname'>" + (userclass.getUserInfo(jd["un"].ToString(), "nickname") == "" ? jd["un"] : (Server.HtmlEncode(userclass.getUserInfo(jd["un"].ToString(), "nickname")) + "[" + tmpArr[1] + "]")) + "</span> <span class=\"caret\"></span></a>");
                     sb.Append("<ul class='dropdown-menu'>");
                     sb.Append("<li><a class='fa fa-home' href='default.aspx'> 主页</a></li>");
                     sb.Append("<li><a class='fa fa-key' href='javascript:void(0)' bttype='modifypwdbt'> 修改密码</a></li>");

@@ -30,7 +30,7 @@ public partial class go_userreg_submit : System.Web.UI.Page
         string resetpwd = Request.Form["resetpwd"];
         //组装成session文件
         string filename ;
-        if (type == 1) filename = openid + c;
+        if (type == 1 || resetpwd == "yes") filename = openid + c;
         else filename = c;
         mySession ms = new mySession();
 

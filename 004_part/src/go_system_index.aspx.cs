@@ -89,8 +89,8 @@ public partial class go_system_index : System.Web.UI.Page
         }
 
         syinfo["iis"] = Request.ServerVariables["SERVER_SOFTWARE"].ToString();
-        string webaccessaddr = Request.Url.AbsoluteUri;
-        webaccessaddr = webaccessaddr.Substring(0, webaccessaddr.LastIndexOf('/')) + "/default.aspx";
+        string webaccessaddr = Request.Url.GetLeftPart(UriPartial.Path);
+        webaccessaddr = Server.HtmlEncode(webaccessaddr.Substring(0, webaccessaddr.LastIndexOf('/')) + "/default.aspx");
         StringBuilder sb = new StringBuilder();
 
         if (regcodearr[2] == "30")

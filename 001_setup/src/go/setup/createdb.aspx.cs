@@ -151,6 +151,7 @@ public partial class go_setup_createdb : System.Web.UI.Page
         {
             ret["result"] = "createtableerr";
             ret["msg"] = o1["msg"];
+            return ret;
         }
         else
         {
@@ -203,7 +204,7 @@ public partial class go_setup_createdb : System.Web.UI.Page
         JsonData ret = new JsonData();
 
         string sql = System.IO.File.ReadAllText(Server.MapPath("sql.txt"));
-        sql = sql.Replace("$DBName$", dbname);
+        sql = sql.Replace("$DBName$", dbname.Replace("]", "]]"));
  
         SqlCommand cmd = new SqlCommand(sql, oConn);
         try 

@@ -56,9 +56,17 @@ public partial class go_setup_systemcheck : System.Web.UI.Page
         jd["url"]=(uri);
 
 
-        JsonData newcheckId = checkUpdate();
-        jd["newversion"] = newcheckId["newversion"];
-        jd["hasnew"] = newcheckId["hasnew"];
+        try
+        {
+            JsonData newcheckId = checkUpdate();
+            jd["newversion"] = newcheckId["newversion"];
+            jd["hasnew"] = newcheckId["hasnew"];
+        }
+        catch
+        {
+            jd["newversion"] = "";
+            jd["hasnew"] = 0;
+        }
 
         tools.writeMessage(jd.ToJson());
 

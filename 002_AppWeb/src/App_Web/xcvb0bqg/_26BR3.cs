@@ -8,12 +8,12 @@ public class go_sendsms : System.Web.UI.Page, System.Web.SessionState.IRequiresS
     protected void Page_Load(object sender, EventArgs e)
     {
         string sendtype = Request.Form["sendtype"];
-        if(sendtype=="soft_issuesalary")
+        if(sendtype=="soft_issuesalary" || sendtype=="soft_resetpwd")
         {
             LitJson.JsonData loginjs = userclass.checkUserLogin_json();
             if(loginjs["login"].ToString()=="yes")
             {
-                if(loginjs["accounttype"].ToString()=="1")
+                if(loginjs["accounttype"].ToString()=="1" || (sendtype=="soft_resetpwd" && loginjs["accounttype"].ToString()!="3"))
                 {
                     tools.writeMessage(@"{""result"":""notauth""}");
                 }
@@ -67,6 +67,7 @@ public class go_sendsms : System.Web.UI.Page, System.Web.SessionState.IRequiresS
     {
         int[] sdr = new int[2];
         DataRow dr = SqlHelper.QueryRow("SELECT TOP 1 * FROM salarytable WHERE id=" + tableid);
+        if (dr == null) tools.writeMessage(@"{""result"":""notfound""}");
         sdr[0] = Convert.ToInt32(dr["year"]);
         sdr[1] = Convert.ToInt32(dr["month"]);
         return sdr;
@@ -80,7 +81,7 @@ public class go_sendsms : System.Web.UI.Page, System.Web.SessionState.IRequiresS
         string url = soft.addr("sendsmsaddr");
         long ts=timehelp.ConvertDateTimeToInt(DateTime.Now);
         string strts=ts.ToString();
-        string content = "s=" + tools.MD5(sid["id"].ToString() + strts + tools.getWebConfigKeyContent("signkey")) + "&sendtype=" + sendtype + "&sendall=" + sendall + "&ts=" + strts + "&mob=" + mob + "&id=" + sid["id"].ToString() + "&sendcontent=" + sendcontent;
+        string content = "s=" + tools.MD5(sid["id"].ToString() + strts + tools.getWebConfigKeyContent("signkey")) + "&sendtype=" + Server.UrlEncode(sendtype) + "&sendall=" + Server.UrlEncode(sendall) + "&ts=" + strts + "&mob=" + Server.UrlEncode(mob) + "&id=" + sid["id"].ToString() + "&sendcontent=" + Server.UrlEncode(sendcontent);
         System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
         request.ContentType = "application/x-www-form-urlencoded";
         request.Method = "POST";

@@ -51,13 +51,13 @@ public class go_submitinvoice : System.Web.UI.Page, System.Web.SessionState.IReq
         }
 
         string content = "id=" + sid["id"].ToString() + "&ts=" + ts + "&s=" + tools.MD5(sid["id"].ToString() + ts.ToString() + signkey);
-        content += "&title="+title;
-        content += "&code="+code;
-        content += "&addr="+addr;
-        content += "&bank="+bank;
-        content += "&express_linkman="+express_linkman;
-        content += "&express_tel="+express_tel;
-        content += "&express_addr="+express_addr;
+        content += "&title="+Server.UrlEncode(title);
+        content += "&code="+Server.UrlEncode(code);
+        content += "&addr="+Server.UrlEncode(addr);
+        content += "&bank="+Server.UrlEncode(bank);
+        content += "&express_linkman="+Server.UrlEncode(express_linkman);
+        content += "&express_tel="+Server.UrlEncode(express_tel);
+        content += "&express_addr="+Server.UrlEncode(express_addr);
         System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
         request.ContentType = "application/x-www-form-urlencoded";
         request.Method = "POST";

@@ -38,7 +38,7 @@ public class go_salarytabledetail_load : System.Web.UI.Page, System.Web.SessionS
         if(dr!=null)
         {
             int tablemaxi=0;
-            string[] tablehead = dr["tablehead"].ToString().Split('\n');
+            string[] tablehead = dr["tablehead"].ToString().TrimEnd('\n').Split('\n');
 
             strsql = "SELECT SDT.*,UT.nickname,ut.ico,userclear FROM SalaryDetailTable SDT INNER JOIN UT ON UT.openid=sdt.f1 WHERE TableID=" + tableid;
             strsql = "SELECT SDT.*,UT.nickname,ut.ico,userclear FROM SalaryDetailTable SDT LEFT JOIN UT ON UT.openid=sdt.f1 WHERE TableID=" + tableid;

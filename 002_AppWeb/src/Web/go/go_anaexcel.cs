@@ -77,7 +77,7 @@ public partial class go_anaexcel : System.Web.UI.Page
       
         maxrownum = dt.Rows.Count > maxrownum ? maxrownum : dt.Rows.Count;
         maxcolumnnum = dt.Columns.Count > maxcolumnnum ? maxcolumnnum : dt.Columns.Count;
-        for (int i = 0; i < maxrownum; i++)
+        for (int i = datastartrow - 1; i < maxrownum; i++)
         {
             DataRow mydataRow = mydatatable.NewRow();
             for (int j = 0; j < maxcolumnnum; j++)
@@ -91,7 +91,7 @@ public partial class go_anaexcel : System.Web.UI.Page
                         if (dt.Rows[i][j].ToString().Length >= 50)
                         {
 
-                            mydataRow[j]= dt.Rows[i][j].ToString().Substring(0, 25);
+                            mydataRow[j]= dt.Rows[i][j].ToString().Substring(0, 50);
                         }
                         else
                         {

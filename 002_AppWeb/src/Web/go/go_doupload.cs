@@ -30,8 +30,8 @@ public partial class go_doupload : System.Web.UI.Page
 
             string filename = Request.Files[0].FileName;
             string ext = filename.Substring(filename.LastIndexOf('.') + 1).ToLower();
-            string allowed = ".xls.xlsx";
-            if (allowed.IndexOf(ext) <0)
+            string allowed = ".xls.xlsx.";
+            if (allowed.IndexOf("." + ext + ".") <0)
             {
                 Response.Redirect("upload.aspx?m=typeerr");
                 tools.writeMessage("typeerr");
@@ -58,9 +58,7 @@ public partial class go_doupload : System.Web.UI.Page
 
                 result = "over&size=" + limitFileSize.ToString();
             }
-
-
-            try
+            else try
             {
                 string filename=Request.Files[0].FileName;
                 result = filename.Substring(filename.LastIndexOf('.'));

@@ -52,16 +52,16 @@ public partial class go_salaryconfirm_load : System.Web.UI.Page
                 ht_openid.Add("icon_" + dt.Rows[i]["openid"], dt.Rows[i]["ico"].ToString());
 
             }
-            DataTable dt_msg = SqlHelper.Query("SELECT TOP 100 * FROM Msg WHERE TargetID=" + targetid + " ORDER BY ID DESC");
+            DataTable dt_msg = SqlHelper.Query("SELECT TOP 100 * FROM Msg WHERE TargetID=" + targetid + " AND (uid_send='" + openid.Replace("'", "''") + "' OR uid_receive='" + openid.Replace("'", "''") + "') ORDER BY ID DESC");
             JsonData jd_item = new JsonData();
             foreach (DataRow dr in dt_msg.Rows)
             {
                 jd_item = new JsonData();
 
-                jd_item["send"] = ht_openid["nickname_" + dr["uid_send"]].ToString();
-                jd_item["icon"] = ht_openid["icon_" + dr["uid_send"]].ToString();
+                jd_item["send"] = Convert.ToString(ht_openid["nickname_" + dr["uid_send"]]);
+                jd_item["icon"] = Convert.ToString(ht_openid["icon_" + dr["uid_send"]]);
                 jd_item["createdate"] = dr["createdate"].ToString();
-                jd_item["memo"] = dr["memo"].ToString().Replace("\n", "<br />");
+                jd_item["memo"] = Server.HtmlEncode(dr["memo"].ToString()).Replace("\n", "<br />");
                 jd["list"].Add(jd_item);
 
             }

@@ -55,7 +55,7 @@ public partial class go_salary_confirm : System.Web.UI.Page
 
         string adminuser = getsalaryadmin(tableid);
         
-        if (msg!="")
+        if (msg!="" && iflag == 1)
         {
             SqlParameter[] p = new SqlParameter[6];
             p[0] = new SqlParameter("@uid_send", openid);
@@ -102,10 +102,10 @@ public partial class go_salary_confirm : System.Web.UI.Page
         JsonData jd_each = new JsonData();
         foreach (DataRow dr in dt.Rows) {
             jd_each = new JsonData();
-            jd_each["send"] = hs["nickname_"+dr["uid_send"].ToString()].ToString();
-            jd_each["icon"] = hs["icon_" + dr["uid_send"].ToString()].ToString();
+            jd_each["send"] = Convert.ToString(hs["nickname_"+dr["uid_send"].ToString()]);
+            jd_each["icon"] = Convert.ToString(hs["icon_" + dr["uid_send"].ToString()]);
             jd_each["createdate"] = dr["createdate"].ToString();
-            jd_each["memo"] = dr["memo"].ToString().Replace("\n","<br />");
+            jd_each["memo"] = Server.HtmlEncode(dr["memo"].ToString()).Replace("\n","<br />");
             jd["list"].Add(jd_each);
         }
 
@@ -144,7 +144,7 @@ public partial class go_salary_confirm : System.Web.UI.Page
 
         DataTable dt = SqlHelper.Query("SELECT TOP 100 * FROM Msg WHERE TargetID="+targetid.ToString()+" ORDER BY id desc");
         foreach (DataRow dr in dt.Rows) { 
-            sb.Append("<li class='wx_li'><div class='wxlogoarea'><div class='smalllogo' style='background-image:url("+hs["icon_"+mob]+")'></div></div><div class='contentarea'><div class='contentinfo'><span class='usernickname'>"+hs["nickname_"+mob]+"</span><span class='msgtime'>"+dr["createdate"]+"</span></div><div class='msgtext'>"+dr["memo"]+"</div></div></li>");
+            sb.Append("<li class='wx_li'><div class='wxlogoarea'><div class='smalllogo' style='background-image:url("+Server.HtmlEncode(Convert.ToString(hs["icon_"+dr["uid_send"]]))+")'></div></div><div class='contentarea'><div class='contentinfo'><span class='usernickname'>"+Server.HtmlEncode(Convert.ToString(hs["nickname_"+dr["uid_send"]]))+"</span><span class='msgtime'>"+dr["createdate"]+"</span></div><div class='msgtext'>"+Server.HtmlEncode(dr["memo"].ToString())+"</div></div></li>");
         }
 
         return sb.ToString().Replace("\"", "“").Replace("\n", "<br />").Replace("\r", "<br />");

@@ -32,15 +32,15 @@ public partial class go_salarytable_del : System.Web.UI.Page
             tools.writeMessage("{\"result\":\"notlogin\"}");
         }
 
-        tools.writeMessage(this.delsalarytable(tableid));
+        tools.writeMessage(this.delsalarytable(tableid, userdata["un"].ToString()));
     }
 
-    protected string delsalarytable(int tableid)
+    protected string delsalarytable(int tableid, string un)
     {
         string re = "ok";
 
-        SqlHelper.ExecuteSql("DELETE FROM salarytable WHERE id=" + tableid.ToString());
-        SqlHelper.ExecuteSql("DELETE FROM salarydetailtable WHERE tableid=" + tableid.ToString());
+        if (SqlHelper.ExecuteSql("DELETE FROM salarytable WHERE id=" + tableid.ToString() + " AND uid='" + un.Replace("'", "''") + "'") > 0)
+            SqlHelper.ExecuteSql("DELETE FROM salarydetailtable WHERE tableid=" + tableid.ToString());
 
         return re;
     }

@@ -43,7 +43,7 @@ public partial class go_savegzcchomeaddr : System.Web.UI.Page
         string addr = Request.QueryString["addr"];
         long ts = timehelp.ConvertDateTimeToInt(DateTime.Now);
         JsonData sd = soft.getSoftInfo();
-        platformaddr = platformaddr + "?id=" + sd["id"] + "&ts=" + ts + "&addr=" + addr + "&s=" + tools.MD5(sd["id"] + "" + ts + addr + signkey);
+        platformaddr = platformaddr + "?id=" + sd["id"] + "&ts=" + ts + "&addr=" + Server.UrlEncode(addr) + "&s=" + tools.MD5(sd["id"] + "" + ts + addr + signkey);
         
         string respstr = "";
         try

@@ -42,12 +42,12 @@ public partial class go_user_load : System.Web.UI.Page
         condition = condition == "" ? " 0=0 " : condition;
         JsonData jd = new JsonData();
         JsonData tmpjd=new JsonData(); 
-        int usercount = Convert.ToInt32(SqlHelper.GetSingle("SELECT COUNT(1) FROM ut"));
+        int usercount = Convert.ToInt32(SqlHelper.GetSingle("SELECT COUNT(1) FROM ut WHERE " + condition + (string.IsNullOrEmpty(openid) ? "" : " AND openid='" + openid.Replace("'", "''") + "'")));
         
         var sql = "SELECT TOP " + ps + " * FROM (SELECT TOP " + Convert.ToString(p * ps) + " * FROM UT WHERE " +condition+ " ORDER BY UID DESC ) AS TT ORDER BY UID";
         if (!string.IsNullOrEmpty(openid))
         {
-            sql = "SELECT TOP " + ps + " * FROM ut where (uid<=(select max(uid) from	(select top (" + Convert.ToString(usercount - ps * (p - 1)) + ") uid from ut WHERE openid='"+openid.Replace("'", "''")+"' order by uid  )as tb)  AND " + condition + ")order by uid  desc";
+            sql = "SELECT TOP " + ps + " * FROM ut where (uid<=(select max(uid) from	(select top (" + Convert.ToString(usercount - ps * (p - 1)) + ") uid from ut WHERE openid='"+openid.Replace("'", "''")+"' order by uid  )as tb)  AND openid='"+openid.Replace("'", "''")+"' AND " + condition + ")order by uid  desc";
         }
         else {
             sql = "SELECT TOP " + ps + " * FROM ut where (uid<=(select max(uid) from	(select top (" + Convert.ToString(usercount - ps * (p - 1)) + ") uid from ut WHERE " + condition + " order by uid  )as tb)  AND " + condition + ")order by uid  desc"; 

@@ -41,7 +41,9 @@ public partial class go_update_doupdate : System.Web.UI.Page
 
         //检索：版本、SN
         LitJson.JsonData versiondata = checkVersion();
-        if (versiondata["result"].ToString() == "ok") {
+        if (versiondata["result"].ToString() != "ok") {
+            Directory.Delete(Server.MapPath("temp/file/caltadex/"), true);
+            tools.writeMessage(versiondata.ToJson());
         }
 
         //覆盖、删除文件和目录；执行sql；写新的版本信息
@@ -199,7 +201,7 @@ public partial class go_update_doupdate : System.Web.UI.Page
         
         for (int i = 0; i < updateconfig["webconfig"].Count; i++)
         {
-            webconfig = updateconfig["webconfig"][i].ToString().Split(':');
+            webconfig = updateconfig["webconfig"][i].ToString().Split(new char[] { ':' }, 2);
 
             if (rootWebConfigAppSection.Settings[webconfig[0]] == null)
             {
@@ -219,6 +221,7 @@ public partial class go_update_doupdate : System.Web.UI.Page
         }
         catch (Exception webconfigexception) {
             tools.writeLog("", "保存webconfig时发生错误，" + webconfigexception.ToString());
+            tools.writeMessage("{\"result\":\"err\",\"step\":\"保存webconfig时发生错误\"}");
         }
 
         tools.writeLog("", "\r\n------------------------------------------\r\n");
@@ -263,6 +266,11 @@ public partial class go_update_doupdate : System.Web.UI.Page
         {
             while ((theEntry = zipInStream.GetNextEntry()) != null)
             {
+                //解压路径须在目标目录之内
+                if (!Path.GetFullPath(curTargetDir + theEntry.Name).StartsWith(Path.GetFullPath(parentTargetPath)))
+                {
+                    throw new IOException("压缩包内的路径超出了解压目录：" + theEntry.Name);
+                }
                 if (theEntry.IsDirectory)
                 {
                     if (!Directory.Exists(curTargetDir + theEntry.Name))
@@ -272,6 +280,7 @@ public partial class go_update_doupdate : System.Web.UI.Page
                 }
                 else if (theEntry.Name != String.Empty)
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(curTargetDir + theEntry.Name));
                     using (FileStream streamWriter = File.Create(curTargetDir + theEntry.Name))
                     {
                         while (true)

@@ -28,6 +28,16 @@ public partial class go_update_down : System.Web.UI.Page
         string localpath = Server.MapPath("temp/gzccupdate.zip");
 
         string downaddr = Request.QueryString["downaddr"];
+        //只下载平台公布的升级包
+        string listedaddr = "";
+        try
+        {
+            listedaddr = LitJson.JsonMapper.ToObject(tools.getWebContent(soft.addr("checkupdateaddr") + "?" + Guid.NewGuid(), true, ""))["list"][0]["downaddr"].ToString();
+        }
+        catch (Exception)
+        {
+        }
+        if (downaddr != listedaddr) tools.writeMessage("{\"result\":\"err\"}");
         DownLoad(downaddr, localpath, "zip");
     }
 
