@@ -47,8 +47,9 @@ public class AccountTests
         Assert.Equal("ok", (string)c.PostJson("go/submitlogin.aspx", form)["result"]);
         Assert.Equal("sessionused", (string)c.PostJson("go/submitlogin.aspx", form)["result"]);
         (j, code) = c.Captcha();
-        form[5] = code; form[7] = (string)j["sid"]; form[9] = (string)j["ts"]; form[11] = (string)j["s"];
-        Assert.Equal("checkcodeerr", (string)c.PostJson("go/submitlogin.aspx", form.Take(5).Concat(new[] { code == "2222" ? "3333" : "2222" }).Concat(form.Skip(6)).ToArray())["result"]);
+        form[5] = code == "2222" ? "3333" : "2222"; form[7] = (string)j["sid"]; form[9] = (string)j["ts"]; form[11] = (string)j["s"];
+        Assert.Equal("checkcodeerr", (string)c.PostJson("go/submitlogin.aspx", form)["result"]);
+        form[5] = code;
         Assert.Equal("sessionused", (string)c.PostJson("go/submitlogin.aspx", form)["result"]);
     }
 
