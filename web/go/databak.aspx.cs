@@ -67,7 +67,7 @@ public partial class go_databak : System.Web.UI.Page
 
 
           }
-        catch (System.Exception e)
+        catch (System.Exception)
         {
 
             string msg = "备份时出现错误";

@@ -37,10 +37,8 @@ public class go_salarytabledetail_load : System.Web.UI.Page, System.Web.SessionS
         string strsql;
         if(dr!=null)
         {
-            int tablemaxi=0;
             string[] tablehead = dr["tablehead"].ToString().TrimEnd('\n').Split('\n');
 
-            strsql = "SELECT SDT.*,UT.nickname,ut.ico,userclear FROM SalaryDetailTable SDT INNER JOIN UT ON UT.openid=sdt.f1 WHERE TableID=" + tableid;
             strsql = "SELECT SDT.*,UT.nickname,ut.ico,userclear FROM SalaryDetailTable SDT LEFT JOIN UT ON UT.openid=sdt.f1 WHERE TableID=" + tableid;
 
             DataTable datadt = SqlHelper.Query(strsql);
@@ -51,7 +49,6 @@ public class go_salarytabledetail_load : System.Web.UI.Page, System.Web.SessionS
             tbljson["datanum"] = datadt.Rows.Count;
             tbljson["createdate"] = Convert.ToDateTime(dr["createdate"]).ToString("D");
 
-            LitJson.JsonData headjson = new LitJson.JsonData();
             for (int i = 0; i < tablehead.Length; i++)
             {
                 strb.Append("<th>" + tablehead[i] + "</th>");

@@ -61,7 +61,7 @@ public partial class go_submituserupdate : System.Web.UI.Page
            
            
         }
-        catch (Exception er)
+        catch (Exception)
         {
 
             json = "{\"result\":\"err\"}";
