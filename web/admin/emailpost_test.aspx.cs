@@ -17,10 +17,10 @@ public partial class admin_emailpost_test : System.Web.UI.Page
         if (tools.getWebConfigKeyContent("power") == "0") tools.writeMessage("系统关闭");
         //引导开关
         if (tools.getWebConfigKeyContent("setup") != "1") Response.Redirect("setup/default.aspx");
-        JsonData opnidjdon = userclass.checkUserLogin_json();
-        if (opnidjdon["login"].ToString() == "yes")
+        JsonData loginjs = userclass.checkUserLogin_json();
+        if (loginjs["login"].ToString() == "yes")
         {
-            if (opnidjdon["accounttype"].ToString() != "3")
+            if (loginjs["accounttype"].ToString() != "3")
             {
                 tools.writeMessage("{\"result\":\"notauth\"}");//权限不足 
             }

@@ -12,16 +12,16 @@ public partial class go_admin_confirmsalary_load : System.Web.UI.Page
 {
     protected void Page_Load(object sender, EventArgs e)
     {
-        JsonData opnidjdon = userclass.checkUserLogin_json();
-        if (opnidjdon["login"].ToString() == "yes")
+        JsonData loginjs = userclass.checkUserLogin_json();
+        if (loginjs["login"].ToString() == "yes")
         {
-            if (opnidjdon["accounttype"].ToString() == "1") tools.writeMessage("{\"result\":\"notauth\"}");//权限不足 
+            if (loginjs["accounttype"].ToString() == "1") tools.writeMessage("{\"result\":\"notauth\"}");//权限不足 
         }
         else
         {
             tools.writeMessage("{\"result\":\"notlogin\"}");//未登录 
         }
-        loadconfirmsalary(opnidjdon["un"].ToString());//直接获取发送者Openid
+        loadconfirmsalary(loginjs["un"].ToString());//直接获取发送者Openid
     }
     
     protected void loadconfirmsalary(string openid)

@@ -11,16 +11,16 @@ public partial class go_admin_reconfirm : System.Web.UI.Page
 {
     protected void Page_Load(object sender, EventArgs e)
     {
-        JsonData opnidjdon = userclass.checkUserLogin_json();
-        if (opnidjdon["login"].ToString() == "yes")
+        JsonData loginjs = userclass.checkUserLogin_json();
+        if (loginjs["login"].ToString() == "yes")
         {
-            if (opnidjdon["accounttype"].ToString() == "1") tools.writeMessage("{\"result\":\"notauth\"}");//权限不足 
+            if (loginjs["accounttype"].ToString() == "1") tools.writeMessage("{\"result\":\"notauth\"}");//权限不足 
         }
         else
         {
             tools.writeMessage("{\"result\":\"notlogin\"}");//未登录 
         }
-        doReConfirm(opnidjdon["un"].ToString());//直接获取发送者Openid
+        doReConfirm(loginjs["un"].ToString());//直接获取发送者Openid
     }
 
     protected void doReConfirm(string openid)

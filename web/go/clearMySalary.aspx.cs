@@ -11,16 +11,16 @@ public partial class go_clearMySalary : System.Web.UI.Page
     {
         if (tools.getWebConfigKeyContent("power") == "0") tools.writeMessage("{\"result\":\"systemclose\"}");
         if (tools.getWebConfigKeyContent("setup") != "1") tools.writeMessage("{\"result\":\"notsetup\"}");
-        JsonData opnidjdon = userclass.checkUserLogin_json();
-        if (opnidjdon["login"].ToString() == "yes")
+        JsonData loginjs = userclass.checkUserLogin_json();
+        if (loginjs["login"].ToString() == "yes")
         {
             int id = Convert.ToInt32(Request.QueryString["id"]);
             //执行清除
-            clearMySalary(opnidjdon["un"].ToString(), id);
+            clearMySalary(loginjs["un"].ToString(), id);
 
         }
 
-        tools.writeMessage(opnidjdon.ToJson());
+        tools.writeMessage(loginjs.ToJson());
     }
 
     protected void clearMySalary(string openid, int id)

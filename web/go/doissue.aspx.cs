@@ -13,17 +13,17 @@ public partial class go_doissue : System.Web.UI.Page
 {
     protected void Page_Load(object sender, EventArgs e)
     {
-        JsonData opnidjdon = userclass.checkUserLogin_json();
-        if (opnidjdon["login"].ToString() == "yes")
+        JsonData loginjs = userclass.checkUserLogin_json();
+        if (loginjs["login"].ToString() == "yes")
         {
-            if (opnidjdon["accounttype"].ToString() == "1") tools.writeMessage("{\"result\":\"notauth\"}");//权限不足 
+            if (loginjs["accounttype"].ToString() == "1") tools.writeMessage("{\"result\":\"notauth\"}");//权限不足 
         }
         else
         {
             tools.writeMessage("{\"result\":\"notlogin\"}");//未登录 
         }
 
-        string openid = opnidjdon["un"].ToString();
+        string openid = loginjs["un"].ToString();
         string ftx = tools.readCookies("ft") == ".xls" ? ".xls" : ".xlsx";
 
         string filepath = Server.MapPath(@"")+"\\temp\\" + openid + ftx;
@@ -152,23 +152,23 @@ public partial class go_doissue : System.Web.UI.Page
 
             DataRow dr = salarydetailtable.NewRow();
 
-            for (int die = 0; die < maxcolumnnum; die++)
+            for (int c = 0; c < maxcolumnnum; c++)
             {
-                if (dt.Rows[r][die] != null)//插入检查，看看是否等于空
+                if (dt.Rows[r][c] != null)//插入检查，看看是否等于空
                 {
-                    if (dt.Rows[r][die].ToString().Length > 0)//检查是否为空白，值得迷惑的是，从excel得到的空白不是null，而是Value为空，这点很容易搞错
+                    if (dt.Rows[r][c].ToString().Length > 0)//检查是否为空白，值得迷惑的是，从excel得到的空白不是null，而是Value为空，这点很容易搞错
                     {
-                        if (dt.Rows[r][die].ToString().Length >= 50) dr[die] = (dt.Rows[r][die]).ToString().Substring(0, 50);
-                        else dr[die] = (dt.Rows[r][die]).ToString();
+                        if (dt.Rows[r][c].ToString().Length >= 50) dr[c] = (dt.Rows[r][c]).ToString().Substring(0, 50);
+                        else dr[c] = (dt.Rows[r][c]).ToString();
                     }
                     else //如果是空白数据
                     {
-                        dr[die] = "";//给出空白
+                        dr[c] = "";//给出空白
                     }
                 }
                 else
                 {
-                    dr[die] = null;
+                    dr[c] = null;
                 }
 
 

@@ -13,10 +13,10 @@ public partial class go_salary_load : System.Web.UI.Page
     {
         if (tools.getWebConfigKeyContent("power") == "0") tools.writeMessage("{\"result\":\"systemclose\"}");
         if (tools.getWebConfigKeyContent("setup") != "1") tools.writeMessage("{\"result\":\"notsetup\"}");
-        JsonData opnidjdon = userclass.checkUserLogin_json();
-        if (opnidjdon["login"].ToString() == "yes")
+        JsonData loginjs = userclass.checkUserLogin_json();
+        if (loginjs["login"].ToString() == "yes")
         {
-            tools.writeMessage(loadsalary(opnidjdon["un"].ToString()));
+            tools.writeMessage(loadsalary(loginjs["un"].ToString()));
         }
         else
         {

@@ -42,7 +42,7 @@ public partial class go_salarydetail_input : System.Web.UI.Page
         SqlParameter[] par = new SqlParameter[arr_r.Length];
         String par_str = "";
         String arr_str = "";
-        string totalcloumn = "f" + dr["totalcolumn"];
+        string totalcolumn = "f" + dr["totalcolumn"];
         for (int i = 0; i < arr_r.Length; i++)
         {
 
@@ -51,7 +51,7 @@ public partial class go_salarydetail_input : System.Web.UI.Page
             arr_str = arr_str + "@f" + Convert.ToString(i + 1) + ",";
         }
         par_str +="totalsalary,";
-        arr_str = arr_str + "@" +totalcloumn+ ",";
+        arr_str = arr_str + "@" +totalcolumn+ ",";
         SqlHelper.ExecuteSql("INSERT INTO salarydetailtable(" + par_str + "tableid,year,month) VALUES(" + arr_str + tid+"," + dr["year"] + "," + dr["month"] + ")", par);
 
         return "{\"result\":\"ok\"}";

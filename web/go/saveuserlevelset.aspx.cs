@@ -11,10 +11,10 @@ public partial class go_saveuserlevelset : System.Web.UI.Page
     protected void Page_Load(object sender, EventArgs e)
     {
 
-        JsonData opnidjdon = userclass.checkUserLogin_json();
-        if (opnidjdon["login"].ToString() == "yes")
+        JsonData loginjs = userclass.checkUserLogin_json();
+        if (loginjs["login"].ToString() == "yes")
         {
-            if (opnidjdon["accounttype"].ToString() != "3") tools.writeMessage("{\"result\":\"notauth\"}");//权限不足 
+            if (loginjs["accounttype"].ToString() != "3") tools.writeMessage("{\"result\":\"notauth\"}");//权限不足 
         }
         else
         {

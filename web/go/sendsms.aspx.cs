@@ -36,10 +36,10 @@ public class go_sendsms : System.Web.UI.Page, System.Web.SessionState.IRequiresS
             string s = Request.Form["s"];
             string cc = Request.Form["cc"];
             mySession ms = new mySession();
-            string msReut = ms.checkSession(sid, s, ts, t, cc, 10, "M");
-            if (msReut != "ok")
+            string checkret = ms.checkSession(sid, s, ts, t, cc, 10, "M");
+            if (checkret != "ok")
             {
-                tools.writeMessage(@"{""result"":""" + msReut + @"""}");
+                tools.writeMessage(@"{""result"":""" + checkret + @"""}");
             }
             string rndcode = ms.createRndStr(4);
             string[] sdr = ms.createSessionID(1, sendtype == "soft_cc" || sendtype=="cc" ? mob + rndcode : rndcode);
@@ -75,7 +75,7 @@ public class go_sendsms : System.Web.UI.Page, System.Web.SessionState.IRequiresS
 
     protected string sendsms(string mob, string sendtype, string sendall, string sendcontent)
     {
-        string strResut = "";
+        string strResult = "";
         soft s = new soft();
         LitJson.JsonData sid = soft.getSoftInfo();
         string url = soft.addr("sendsmsaddr");
@@ -97,14 +97,14 @@ public class go_sendsms : System.Web.UI.Page, System.Web.SessionState.IRequiresS
         System.IO.Stream stream = response.GetResponseStream();
         using (System.IO.StreamReader sr = new System.IO.StreamReader(stream, System.Text.Encoding.UTF8))
         {
-            strResut = sr.ReadToEnd();
+            strResult = sr.ReadToEnd();
         }
-        return strResut;
+        return strResult;
     }
 
     public static string Post(string url, string content)
     {
-        string strResut="";
+        string strResult="";
         System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
         request.Method = "POST";
         request.ContentType = "application/x-www-form-urlencoded";
@@ -120,9 +120,9 @@ public class go_sendsms : System.Web.UI.Page, System.Web.SessionState.IRequiresS
         System.IO.Stream stream = response.GetResponseStream();
         using (System.IO.StreamReader sr = new System.IO.StreamReader(stream, System.Text.Encoding.UTF8))
         {
-            strResut=sr.ReadToEnd();
-            tools.writeMessage(strResut);
+            strResult=sr.ReadToEnd();
+            tools.writeMessage(strResult);
         }
-        return strResut;
+        return strResult;
     }
 }
